@@ -2021,6 +2021,12 @@ namespace nsGraphicLib{
 				MoveMemory(Dest, Src, siz);
 			}
 		}
+		/// <summary>
+		/// Copies one grid whole into another of the same size.
+		/// </summary>
+		static void UnsafeCopy(stRGB[,] SRC, stRGB[,] DST){
+			UnsafeCopy(ref SRC[0,0], ref DST[0,0], SRC.Length*Marshal.SizeOf(SRC[0,0]));
+		}
 		unsafe static void UnsafeCopy(ref byte SRC, ref stRGB DST, int siz){
 			void *Dest;
 			void *Src;
