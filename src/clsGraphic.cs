@@ -812,7 +812,7 @@ namespace nsGraphicLib{
 			return(Image_Blend(ref BMP1, ref BMP2, enBlendMode.Multiplication));
 		}
 		public Bitmap ReSize(ref Bitmap IMG, float rate){
-			Bitmap	dest=new Bitmap((Image)IMG);
+			Bitmap	dest=IMG.Clone(new Rectangle(0,0, IMG.Width, IMG.Height), PixelFormat.Format32bppRgb);
 			BitmapData	ImgData=new BitmapData();
 			ImgData=dest.LockBits(new Rectangle(0,0, dest.Width, dest.Height),
 			ImageLockMode.ReadWrite, PixelFormat.Format32bppRgb);
@@ -824,14 +824,14 @@ namespace nsGraphicLib{
 			SRC=ReSize(ref SRC, ref dest, rate);
 			UnsafeCopy(ref SRC[0,0], Ptr, i);
 			dest.UnlockBits(ImgData);
-			return(cBMP1);
+			return(dest);
 		}
 		stRGB[,] ReSize(ref stRGB[,] RGB, ref Bitmap BMP, float rate){
 			if(rate==1)return(RGB);
 			int	x,y;
 			int	X,Y,X1,Y1;
-			float xp,yp,xs,ys,dx;
-			stRGB temp;
+			float xp,yp,xs,ys,dx,dy;
+			stRGBF temp;
 			stRGB[,]	DST=new stRGB[BMP.Height, BMP.Width];
 			if(rate>1){
 //拡大
@@ -844,19 +844,18 @@ namespace nsGraphicLib{
 						xp=x*ys;
 						X=(int)xp;
 						X1=X+1;
-						dx=x-x;
+						dx=xp-X;
 						xs=1-dx;
-						temp.R=(byte)(RGB[x,y].R*xs + RGB[X,Y].R*dx);
-						temp.G=(byte)(RGB[x,y].G*xs + RGB[X,Y].G*dx);
-						temp.B=(byte)(RGB[x,y].B*xs + RGB[X,Y].B*dx);
-						dx=y-y;
-						xs=1-dx;
+						temp.R=RGB[Y,X].R*xs + RGB[Y,X1].R*dx;
+						temp.G=RGB[Y,X].G*xs + RGB[Y,X1].G*dx;
+						temp.B=RGB[Y,X].B*xs + RGB[Y,X1].B*dx;
+						dy=yp-Y;
 						//補間してDSTにセットする
 
 						//2次元補完をすると
-						DST[x,y].R=(byte)((RGB[x,y].R*xs + RGB[X1,Y1].R*dx + temp.R)*0.5f);
-						DST[x,y].G=(byte)((RGB[x,y].G*xs + RGB[X1,Y1].G*dx + temp.G)*0.5f);
-						DST[x,y].B=(byte)((RGB[x,y].B*xs + RGB[X1,Y1].B*dx + temp.B)*0.5f);
+						DST[y,x].R=(byte)(temp.R*(1-dy) + (RGB[Y1,X].R*xs + RGB[Y1,X1].R*dx)*dy);
+						DST[y,x].G=(byte)(temp.G*(1-dy) + (RGB[Y1,X].G*xs + RGB[Y1,X1].G*dx)*dy);
+						DST[y,x].B=(byte)(temp.B*(1-dy) + (RGB[Y1,X].B*xs + RGB[Y1,X1].B*dx)*dy);
 					}
 				}
 				RGB=DST;
