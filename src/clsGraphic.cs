@@ -1462,6 +1462,15 @@ namespace nsGraphicLib{
 			clsThread[,]	clsArray=new clsThread[THdiv, THdiv];
 			int	x, y;
 
+			// Blending covers only the area the two images share, so both buffers are indexed
+			// within their bounds. The tiles are recomputed for that common size.
+			Size	siz=new Size(0,0);
+			siz.Width=cBMP1.Width;
+			if(siz.Width>cBMP2.Width)siz.Width=cBMP2.Width;
+			siz.Height=cBMP1.Height;
+			if(siz.Height>cBMP2.Height)siz.Height=cBMP2.Height;
+			DividArea(THdiv, ref rect, siz);
+
 			// Both images are turned into grey buffers first, because the comparison modes choose
 			// the whole pixel by grey value.
 			GrayBuf1=new byte[cBMP1.Height, cBMP1.Width];
@@ -1499,15 +1508,6 @@ namespace nsGraphicLib{
 			for(y=0;y<THdiv;y++)
 				for(x=0;x<THdiv;x++)
 					thArray[y,x].Abort();
-
-			// Blending covers only the area the two images share, so both buffers are indexed
-			// within their bounds. The tiles are recomputed for that common size.
-			Size	siz=new Size(0,0);
-			siz.Width=cBMP1.Width;
-			if(siz.Width>cBMP2.Width)siz.Width=cBMP2.Width;
-			siz.Height=cBMP1.Height;
-			if(siz.Height>cBMP2.Height)siz.Height=cBMP2.Height;
-			DividArea(THdiv, ref rect, siz);
 
 			for(y=0;y<THdiv;y++){
 				for(x=0;x<THdiv;x++){
