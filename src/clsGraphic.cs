@@ -989,6 +989,16 @@ namespace nsGraphicLib{
 			case enFilterMode.Laplacian9:
 				cRGB=Laplacian9(ref cRGB, siz);
 				break;
+			case enFilterMode.EdgeC:
+				cRGB=ColorDepth(ref cRGB);
+				cRGB=Laplacian5(ref cRGB, siz);
+				break;
+			case enFilterMode.Average:
+				cRGB=Average(ref cRGB, siz);
+				break;
+			case enFilterMode.Histgram:
+				HistGram(ref cRGB, siz);
+				break;
 			case enFilterMode.Median:
 				G=new byte[siz.Height, siz.Width];
 				//モノクロテーブルを作る
@@ -1020,6 +1030,7 @@ namespace nsGraphicLib{
 				cRGB1=ImageCompPlus(ref cRGB1, ref cRGB2, ref cBMP1, ref cBMP2);
 				break;
 			case enBlendMode.Average:
+				cRGB1=ImageCompAverage(ref cRGB1, ref cRGB2, ref cBMP1, ref cBMP2);
 				break;
 			}
 		}
@@ -1445,6 +1456,12 @@ namespace nsGraphicLib{
 					clsArray[Y,X]=null;
 				}
 
+			HistMax();
+			//メインを戻す
+			clsArray =null;
+			thArray=null;
+		}
+		void HistMax(){
 			// mHstMax is the tallest bin across all three channels, the value a caller can use to
 			// scale a chart.
 			mHstMax=0;
@@ -1453,9 +1470,6 @@ namespace nsGraphicLib{
 				if(mHstMax<mHistGram[i].G)mHstMax=mHistGram[i].G;
 				if(mHstMax<mHistGram[i].B)mHstMax=mHistGram[i].B;
 			}
-			//メインを戻す
-			clsArray =null;
-			thArray=null;
 		}
 		stRGB[,] thImageComparison(ref Rectangle[,] rect, int THdiv, enBlendMode MDE){
 			Thread[,]	thArray=new Thread[THdiv, THdiv];
@@ -1714,7 +1728,7 @@ namespace nsGraphicLib{
 			}
 			return(RGB1);
 		}
-		stRGB[,] ImageCompPlus(ref stRGB[,] RGB1, ref stRGB[,] RGB2, ref Bitmap BMP1,ref Bitmap BMP2){
+		stRGB[,] ImageCompAverage(ref stRGB[,] RGB1, ref stRGB[,] RGB2, ref Bitmap BMP1,ref Bitmap BMP2){
 			int X=BMP1.Width;
 			if(X>BMP2.Width)X=BMP2.Width;
 			int Y=BMP1.Height;
@@ -1724,6 +1738,27 @@ namespace nsGraphicLib{
 				RGB1[y,x].R=(byte)((RGB1[y,x].R+RGB2[y,x].R) >> 1);
 				RGB1[y,x].G=(byte)((RGB1[y,x].G+RGB2[y,x].G) >> 1);
 				RGB1[y,x].B=(byte)((RGB1[y,x].B+RGB2[y,x].B) >> 1);
+			}
+			return(RGB1);
+		}
+		stRGB[,] ImageCompPlus(ref stRGB[,] RGB1, ref stRGB[,] RGB2, ref Bitmap BMP1,ref Bitmap BMP2){
+			int X=BMP1.Width;
+			if(X>BMP2.Width)X=BMP2.Width;
+			int Y=BMP1.Height;
+			if(Y>BMP2.Height)Y=BMP2.Height;
+			int	wMAX=0;
+
+			// As in clsThread.ImageCompPlus, the largest channel sum is scaled to 255.
+			for(int y=0;y<Y;y++)for(int x=0;x<X;x++){
+				wMAX=Math.Max(wMAX, RGB1[y,x].R+RGB2[y,x].R);
+				wMAX=Math.Max(wMAX, RGB1[y,x].G+RGB2[y,x].G);
+				wMAX=Math.Max(wMAX, RGB1[y,x].B+RGB2[y,x].B);
+			}
+			double W=(double)255/wMAX;
+			for(int y=0;y<Y;y++)for(int x=0;x<X;x++){
+				RGB1[y,x].R=(byte)((RGB1[y,x].R+RGB2[y,x].R)* W);
+				RGB1[y,x].G=(byte)((RGB1[y,x].G+RGB2[y,x].G)* W);
+				RGB1[y,x].B=(byte)((RGB1[y,x].B+RGB2[y,x].B)* W);
 			}
 			return(RGB1);
 		}
@@ -1837,6 +1872,37 @@ namespace nsGraphicLib{
 			// picture is black. The length in bytes is the element count times the element size.
 			UnsafeCopy(ref DST[0,0] , ref RGB[0,0], RGB.Length*Marshal.SizeOf(RGB[0,0]));
 			return(RGB);
+		}
+		stRGB[,] Average(ref stRGB[,] RGB, Size siz){
+			stRGB[,]	DST=new stRGB[siz.Height, siz.Width];
+			stRGB16		Sum;
+			for(int y=1; y<siz.Height-1; y++){
+				for(int x=1; x<siz.Width-1; x++){
+					Sum.B=Sum.G=Sum.R=(ushort)0;
+					for(int i=0;i<9;i++){
+						Sum.R=(ushort)(Sum.R+ RGB[y+P9[i].Y, x+P9[i].X].R);
+						Sum.G=(ushort)(Sum.G+ RGB[y+P9[i].Y, x+P9[i].X].G);
+						Sum.B=(ushort)(Sum.B+ RGB[y+P9[i].Y, x+P9[i].X].B);
+					}
+					DST[y,x].R=(byte)(Sum.R/9);
+					DST[y,x].G=(byte)(Sum.G/9);
+					DST[y,x].B=(byte)(Sum.B/9);
+				}
+			}
+			UnsafeCopy(DST, RGB);
+			return(RGB);
+		}
+		void HistGram(ref stRGB[,] RGB, Size siz){
+			for(int i=0; i<256; i++){
+				mHistGram[i].G=mHistGram[i].R=mHistGram[i].B=0;
+			}
+			for(int y=0; y<siz.Height; y++)
+				for(int x=0; x<siz.Width; x++){
+					mHistGram[RGB[y,x].R].R++;
+					mHistGram[RGB[y,x].G].G++;
+					mHistGram[RGB[y,x].B].B++;
+				}
+			HistMax();
 		}
 		stRGB Laplacian5(ref stRGB[,] RGB,int x, int y){
 			int	SumR;
