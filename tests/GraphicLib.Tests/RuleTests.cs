@@ -94,9 +94,10 @@ namespace nsGraphicLib.Tests{
 				Write(b, buf);
 				g.Brightness(ref b);
 				byte[]	res=Bytes(b);
-				// 50..220 onto 0..255: (v-50)*1.5
-				for(int i=0; i<buf.Length; i++)
-					if(i%4!=3 && res[i]!=(byte)((buf[i]-50)*1.5f))Assert.Equal((byte)((buf[i]-50)*1.5f), res[i]);
+				// 50..220 onto 0..255: (v-50)*1.5; the fourth byte is not a channel
+				byte[]	want=new byte[buf.Length];
+				for(int i=0; i<buf.Length; i++)want[i]=i%4==3 ? res[i] : (byte)((buf[i]-50)*1.5f);
+				Assert.Equal(want, res);
 			}
 		}
 	}
