@@ -1746,20 +1746,11 @@ namespace nsGraphicLib{
 			if(X>BMP2.Width)X=BMP2.Width;
 			int Y=BMP1.Height;
 			if(Y>BMP2.Height)Y=BMP2.Height;
-			int	wMAX=0;
-
-			// As in clsThread.ImageCompPlus, the largest channel sum is scaled to 255.
-			for(int y=0;y<Y;y++)for(int x=0;x<X;x++){
-				wMAX=Math.Max(wMAX, RGB1[y,x].R+RGB2[y,x].R);
-				wMAX=Math.Max(wMAX, RGB1[y,x].G+RGB2[y,x].G);
-				wMAX=Math.Max(wMAX, RGB1[y,x].B+RGB2[y,x].B);
-			}
-			double W=(double)255/wMAX;
-			for(int y=0;y<Y;y++)for(int x=0;x<X;x++){
-				RGB1[y,x].R=(byte)((RGB1[y,x].R+RGB2[y,x].R)* W);
-				RGB1[y,x].G=(byte)((RGB1[y,x].G+RGB2[y,x].G)* W);
-				RGB1[y,x].B=(byte)((RGB1[y,x].B+RGB2[y,x].B)* W);
-			}
+			stRGB16[,]	W16=new stRGB16[Y, X];
+			clsThread	T=Whole(new Size(X, Y));
+			T.Source(ref RGB1, ref RGB2);
+			T.Work(ref W16);
+			T.ImageCompPlus();
 			return(RGB1);
 		}
 //----------------------
@@ -1873,35 +1864,32 @@ namespace nsGraphicLib{
 			UnsafeCopy(ref DST[0,0] , ref RGB[0,0], RGB.Length*Marshal.SizeOf(RGB[0,0]));
 			return(RGB);
 		}
+		/// <summary>
+		/// One clsThread over the whole of siz, for the single-thread counterparts that run its
+		/// methods on the caller's thread.
+		/// </summary>
+		clsThread Whole(Size siz){
+			clsThread	T=new clsThread();
+			T.Rect(new Rectangle(new Point(0,0), siz));
+			T.ImageSize(siz);
+			return(T);
+		}
 		stRGB[,] Average(ref stRGB[,] RGB, Size siz){
 			stRGB[,]	DST=new stRGB[siz.Height, siz.Width];
-			stRGB16		Sum;
-			for(int y=1; y<siz.Height-1; y++){
-				for(int x=1; x<siz.Width-1; x++){
-					Sum.B=Sum.G=Sum.R=(ushort)0;
-					for(int i=0;i<9;i++){
-						Sum.R=(ushort)(Sum.R+ RGB[y+P9[i].Y, x+P9[i].X].R);
-						Sum.G=(ushort)(Sum.G+ RGB[y+P9[i].Y, x+P9[i].X].G);
-						Sum.B=(ushort)(Sum.B+ RGB[y+P9[i].Y, x+P9[i].X].B);
-					}
-					DST[y,x].R=(byte)(Sum.R/9);
-					DST[y,x].G=(byte)(Sum.G/9);
-					DST[y,x].B=(byte)(Sum.B/9);
-				}
-			}
+			clsThread	T=Whole(siz);
+			T.Source(ref RGB);
+			T.Work(ref DST);
+			T.Pos(ref Pos9, ref P9);
+			T.Average();
 			UnsafeCopy(DST, RGB);
 			return(RGB);
 		}
 		void HistGram(ref stRGB[,] RGB, Size siz){
-			for(int i=0; i<256; i++){
-				mHistGram[i].G=mHistGram[i].R=mHistGram[i].B=0;
-			}
-			for(int y=0; y<siz.Height; y++)
-				for(int x=0; x<siz.Width; x++){
-					mHistGram[RGB[y,x].R].R++;
-					mHistGram[RGB[y,x].G].G++;
-					mHistGram[RGB[y,x].B].B++;
-				}
+			clsThread	T=Whole(siz);
+			T.Source(ref RGB);
+			T.HistGram();
+			// Copied into the library's own array, which HistGram hands out, as thHistGram does.
+			T.HistSum.CopyTo(mHistGram, 0);
 			HistMax();
 		}
 		stRGB Laplacian5(ref stRGB[,] RGB,int x, int y){
