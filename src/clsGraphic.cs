@@ -750,7 +750,7 @@ namespace nsGraphicLib{
 			return(Image_Filter(ref BMP,enFilterMode.GrayScale));
 		}
 		public Bitmap EdgeC(ref Bitmap BMP, byte EL){
-			if(EL<1 || EL>255)return(null);
+			if(EL<2 || EL>255)return(null);
 			float	d,Rate;
 			int		i;
 			// Builds the same quantisation table as ColorDepth. thEdge applies it first and then
@@ -1271,8 +1271,8 @@ namespace nsGraphicLib{
 				}
 			// Stretches the combined range of all tiles onto 0..255. With Bmin=20 and Bmax=220,
 			// W=255/200=1.275. The X check scales W down again if rounding has pushed
-			// W*(Bmax-Bmin) over 255.
-			W=(float)255/(Bmax-Bmin);
+			// W*(Bmax-Bmin) over 255. A picture with one value has no range and keeps W=1.
+			W=(Bmax>Bmin)?(float)255/(Bmax-Bmin):1;
 			float	X=W*(Bmax-Bmin);
 			if(X>255) W=W/(X/255);
 
@@ -1781,7 +1781,7 @@ namespace nsGraphicLib{
 			}
 
 			//詳細に倍率を算出する
-			W=(float)255/(Bmax-Bmin);
+			W=(Bmax>Bmin)?(float)255/(Bmax-Bmin):1;
 			float	X=W*(Bmax-Bmin);
 			if(X>255) W=W/(X/255);
 			TS=MT.GetMilliTime()-TS;

@@ -23,6 +23,10 @@ namespace nsGraphicLib.Tests{
 				Bitmap	b=Row(C(55,100,140), C(60,70,80));
 				Assert.Same(b, g.Brightness(ref b));
 				Assert.Equal(new[]{(0,135,255), (15,45,75)}, All(b));
+				// One value gives no range to stretch, and the picture stays as it is.
+				b=Row(C(90,90,90), C(90,90,90));
+				g.Brightness(ref b);
+				Assert.Equal(new[]{(90,90,90), (90,90,90)}, All(b));
 			}
 		}
 		[Fact]
